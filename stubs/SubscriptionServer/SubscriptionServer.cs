@@ -91,14 +91,18 @@ namespace Stubs
             public string Password => password;
             public DateTime? PeriodEnd { get; set; }
 
-            public object Subscription() => new
+            public object Subscription()
             {
-                isActive = PeriodEnd > DateTime.UtcNow,
-                status = PeriodEnd > DateTime.UtcNow ? "active" : "none",
-                currentPeriodEnd = PeriodEnd,
-                daysRemaining = PeriodEnd is { } end ? (int?)(end - DateTime.UtcNow).Days : null,
-                cancelAtPeriodEnd = false
-            };
+                var now = DateTime.UtcNow;
+                return new
+                {
+                    isActive = PeriodEnd > now,
+                    status = PeriodEnd > now ? "active" : "none",
+                    currentPeriodEnd = PeriodEnd,
+                    daysRemaining = PeriodEnd is { } end ? (int?)(end - now).Days : null,
+                    cancelAtPeriodEnd = false
+                };
+            }
         }
     }
 }

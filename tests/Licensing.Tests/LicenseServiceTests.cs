@@ -13,6 +13,16 @@ namespace Licensing.Tests
 
         private LicenseStorage NewStorage(string deviceId) => new(DataDir, deviceId, Config());
 
+        private Task StoreLicenseAsync(LicenseType type, double expiresInDays, string key) =>
+            NewStorage("device-1").SaveLicenseAsync(new LicenseInfo
+            {
+                ProductId = "test-app",
+                DeviceId = "device-1",
+                LicenseType = type,
+                ExpirationDate = DateTime.UtcNow.AddDays(expiresInDays),
+                LicenseKey = key
+            });
+
         [Fact]
         public async Task FirstStartCreatesSavedTrial()
         {
@@ -74,13 +84,7 @@ namespace Licensing.Tests
         [Fact]
         public async Task ResetReplacesLicenseWithFreshTrial()
         {
-            await NewStorage("device-1").SaveLicenseAsync(new LicenseInfo
-            {
-                ProductId = "test-app",
-                DeviceId = "device-1",
-                LicenseType = LicenseType.Trial,
-                ExpirationDate = DateTime.UtcNow.AddDays(2.5)
-            });
+            await StoreLicenseAsync(LicenseType.Trial, 2.5, "TRIAL");
             var service = NewService();
             Assert.Equal(2, await service.GetTrialDaysRemainingAsync());
 
@@ -107,14 +111,7 @@ namespace Licensing.Tests
         [InlineData(LicenseType.Pro, 365, "bm90|c2lnbmVk")]
         public async Task StoredLicenseThatFailsIsReplacedByTrial(LicenseType type, int expiresInDays, string key)
         {
-            await NewStorage("device-1").SaveLicenseAsync(new LicenseInfo
-            {
-                ProductId = "test-app",
-                DeviceId = "device-1",
-                LicenseType = type,
-                ExpirationDate = DateTime.UtcNow.AddDays(expiresInDays),
-                LicenseKey = key
-            });
+            await StoreLicenseAsync(type, expiresInDays, key);
 
             var license = await NewService().GetCurrentLicenseAsync();
 
