@@ -151,8 +151,7 @@ namespace Licensing.Services
             if (await TryAutoRenewAsync()) return true;
 
             // No PRO, no subscription → trial license
-            var trialOk = license != null && license.LicenseType == LicenseType.Trial && await _licenseService.IsLicenseValidAsync();
-            return trialOk;
+            return license != null && license.LicenseType == LicenseType.Trial && await _licenseService.IsLicenseValidAsync();
         }
         #endregion
 
@@ -253,10 +252,9 @@ namespace Licensing.Services
             _credentials = null;
             _lastStatus = null;
 
-            var credFile = _credentialsFilePath;
-            if (File.Exists(credFile))
+            if (File.Exists(_credentialsFilePath))
             {
-                await Task.Run(() => File.Delete(credFile));
+                await Task.Run(() => File.Delete(_credentialsFilePath));
             }
         }
 
@@ -421,15 +419,14 @@ namespace Licensing.Services
                 if (_credentials != null)
                     return;
 
-                var credFile = _credentialsFilePath;
-                if (!File.Exists(credFile))
+                if (!File.Exists(_credentialsFilePath))
                     return;
 
                 // The key comes from the device ID plus the installation salt. A missing or
                 // replaced salt file produces a different key, decryption fails, and the catch
                 // below deletes the credentials file.
                 var key = await GetOrCreateDerivedKeyAsync();
-                var encrypted = await File.ReadAllBytesAsync(credFile);
+                var encrypted = await File.ReadAllBytesAsync(_credentialsFilePath);
                 var json = DecryptString(encrypted, key);
                 _credentials = JsonSerializer.Deserialize<SubscriptionCredentials>(json);
             }
@@ -550,10 +547,9 @@ namespace Licensing.Services
             {
                 // The file already exists (e.g. another thread created it after our File.Exists check)
                 // Read the existing file instead
-                var existingSalt = await File.ReadAllBytesAsync(saltPath);
                 // Any IOException lands here, not only "already exists". The read can throw in
                 // turn, and the exception propagates to the callers' catch blocks.
-                _cachedSalt = existingSalt;
+                _cachedSalt = await File.ReadAllBytesAsync(saltPath);
             }
 
             return _cachedSalt;
